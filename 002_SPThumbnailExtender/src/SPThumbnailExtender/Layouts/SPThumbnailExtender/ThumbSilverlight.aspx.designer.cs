@@ -1,0 +1,7 @@
+namespace SPThumbnailExtender.Layouts.SPThumbnailExtender
+{
+    public partial class ThumbSilverlight
+    {
+        protected global::System.Web.UI.WebControls.Literal LtImage;
+    }
+}
