@@ -171,7 +171,7 @@ namespace SPThumbnailExtender
         private string GetPath(HttpContext context)
         {
             string localPath = context.Server.MapPath(context.Request.Url.LocalPath);
-            return System.IO.Path.GetDirectoryName(localPath) + "\\" + "CachedHTML\\";
+            return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(localPath), "CachedHTML") + System.IO.Path.DirectorySeparatorChar;
         }
     }
 }

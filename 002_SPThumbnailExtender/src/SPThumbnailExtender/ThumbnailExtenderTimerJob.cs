@@ -7,7 +7,6 @@ using Microsoft.SharePoint;
 using SPThumbnailExtender.Interne;
 using Microsoft.Office.Server.Search.Administration;
 using Microsoft.Office.Server.Search.Query;
-using SPThumbnailExtender.Pdf;
 using System.Data.Odbc;
 using Microsoft.SharePoint.Utilities;
 

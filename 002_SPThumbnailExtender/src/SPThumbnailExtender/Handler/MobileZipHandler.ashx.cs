@@ -53,6 +53,7 @@ namespace SPThumbnailExtender.Handler
             }
 
             int nPage = 0;
+            int.TryParse(sNPages, out nPage);
 
             bool useCache_tmp;
             // Request searches form, cookie and server values as well as the query string, unlike

@@ -421,13 +421,13 @@ namespace SPThumbnailExtender.Interne
 
         /// <summary>
         /// Returns one folder per extension, e.g. ".png" maps to "CachedPNG\". The folder is
-        /// created on first use, and the path ends with a backslash so a file name can be appended.
+        /// created on first use, and the path ends with a directory separator so a file name can be appended.
         /// </summary>
         internal static string GetPath(string extension)
         {
 
             string path = SPUtility.GetGenericSetupPath(@"Template\Layouts\SPThumbnailExtender");
-            path += "\\Cached" + extension.Replace(".", "").ToUpper() + @"\";
+            path = Path.Combine(path, "Cached" + extension.Replace(".", "").ToUpper()) + Path.DirectorySeparatorChar;
             if (!Directory.Exists(path)) Directory.CreateDirectory(path);
             return path;
         }

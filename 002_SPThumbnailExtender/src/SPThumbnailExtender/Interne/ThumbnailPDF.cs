@@ -80,7 +80,7 @@ namespace SPThumbnailExtender.Interne
         {
             string destFile = Helper.GetSourceFilename(FileUri.AbsoluteUri, Width, Height, -1, ".png");
 
-            int Lassi = destFile.LastIndexOf("\\") + 1;
+            int Lassi = destFile.LastIndexOf(Path.DirectorySeparatorChar) + 1;
             int Largeur = destFile.LastIndexOf("%d") - Lassi;
 
             string srcFileName = destFile.Substring(Lassi, Largeur);

@@ -114,7 +114,7 @@ namespace SPThumbnailExtender.Interne
 
                 for (int i = 1; i < nbPage; i = i + secondBetweenPicture)
                 {
-                    if (nbMaxPage > 0 && i > nbMaxPage)
+                    if (nbMaxPage > 0 && page >= nbMaxPage)
                     {
                         break;
                     };
