@@ -95,7 +95,10 @@ namespace AsfMojo.Media
                 png.Position = 0;
                 using (Bitmap frame = new Bitmap(png))
                 {
-                    return new Bitmap(frame);
+                    // At GDI+'s 96 dpi for a new bitmap, which the callers' resizing divides by.
+                    Bitmap copy = new Bitmap(frame);
+                    copy.SetResolution(96f, 96f);
+                    return copy;
                 }
             }
         }

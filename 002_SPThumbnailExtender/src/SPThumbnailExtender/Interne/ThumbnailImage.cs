@@ -33,7 +33,10 @@ namespace SPThumbnailExtender.Interne
                 ms.Position = 0;
                 using (Image img = Image.FromStream(ms))
                 {
-                    return new Bitmap(img);
+                    // A new bitmap has GDI+'s 96 dpi, which Helper.FixedSize divides by; libgdiplus leaves 0.
+                    Bitmap bmp = new Bitmap(img);
+                    bmp.SetResolution(96f, 96f);
+                    return bmp;
                 }
             }
         }
