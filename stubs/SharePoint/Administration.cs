@@ -11,16 +11,27 @@ namespace Microsoft.SharePoint.Administration
     {
         private static string PropertiesFile { get { return Path.Combine(Farm.Root, "farm.properties"); } }
 
-        /// <summary>The farm as its folder holds it now.</summary>
+        private static readonly object Sync = new object();
+        private static SPFarm local;
+        private static string loadedText;
+
+        /// <summary>The farm, read again from its folder whenever another process has changed it.</summary>
         public static SPFarm Local
         {
             get
             {
-                SPFarm farm = new SPFarm();
-                if (File.Exists(PropertiesFile))
-                    foreach (string line in File.ReadAllLines(PropertiesFile).Where(l => l.Contains("=")))
-                        farm.Properties[line.Substring(0, line.IndexOf('='))] = line.Substring(line.IndexOf('=') + 1);
-                return farm;
+                lock (Sync)
+                {
+                    string text = File.Exists(PropertiesFile) ? File.ReadAllText(PropertiesFile) : "";
+                    if (local == null || text != loadedText)
+                    {
+                        local = new SPFarm();
+                        foreach (string line in text.Split('\n').Where(l => l.Contains("=")))
+                            local.Properties[line.Substring(0, line.IndexOf('='))] = line.Substring(line.IndexOf('=') + 1).TrimEnd('\r');
+                        loadedText = text;
+                    }
+                    return local;
+                }
             }
         }
 
@@ -30,7 +41,11 @@ namespace Microsoft.SharePoint.Administration
         public void Update()
         {
             Directory.CreateDirectory(Farm.Root);
-            File.WriteAllLines(PropertiesFile, Properties.Keys.Cast<object>().Select(k => k + "=" + Properties[k]));
+            lock (Sync)
+            {
+                File.WriteAllLines(PropertiesFile, Properties.Keys.Cast<object>().Select(k => k + "=" + Properties[k]));
+                loadedText = File.ReadAllText(PropertiesFile);
+            }
         }
     }
 
