@@ -106,11 +106,13 @@ namespace Microsoft.SharePoint.Administration
         {
             string[] lines = File.ReadAllLines(file);
             Id = new Guid(Path.GetFileNameWithoutExtension(file));
+            Type = new Guid(lines[0]);
             SiteId = new Guid(lines[1]);
             WebId = new Guid(lines[2]);
             TextPayload = lines[3];
         }
 
+        internal Guid Type { get; private set; }
         public Guid Id { get; private set; }
         public Guid SiteId { get; private set; }
         public Guid WebId { get; private set; }
@@ -146,7 +148,7 @@ namespace Microsoft.SharePoint.Administration
         {
             if (!Directory.Exists(Farm.WorkItemFolder)) return;
             var items = Directory.GetFiles(Farm.WorkItemFolder, "*.txt")
-                .Where(f => new Guid(File.ReadAllLines(f)[0]) == WorkItemType()).Select(f => new SPWorkItem(f)).ToList();
+                .Select(f => new SPWorkItem(f)).Where(item => item.Type == WorkItemType()).ToList();
             SPWorkItemCollection collection = new SPWorkItemCollection(items.Count);
             foreach (SPWorkItem item in items)
                 ProcessWorkItem(new SPContentDatabase(), collection, item, new SPJobState());
