@@ -80,8 +80,9 @@ namespace Microsoft.SharePoint
         internal SPFile(string path) { this.path = path; }
 
         public bool Exists { get { return File.Exists(path); } }
-        public DateTime TimeLastModified { get { return File.GetLastWriteTime(path); } }
-        public DateTime TimeCreated { get { return File.GetCreationTime(path); } }
+        /// <summary>UTC, as SharePoint gives it.</summary>
+        public DateTime TimeLastModified { get { return File.GetLastWriteTimeUtc(path); } }
+        public DateTime TimeCreated { get { return File.GetCreationTimeUtc(path); } }
         public string ServerRelativeUrl { get { return Farm.ServerRelativeUrlOf(path); } }
 
         public Stream OpenBinaryStream() { return new MemoryStream(File.ReadAllBytes(path)); }

@@ -16,16 +16,18 @@ namespace Microsoft.SharePoint.Utilities
             return Path.Combine(Farm.SetupFolder, strSubdir.Replace('\\', '/'));
         }
 
-        public static DateTime ParseDate(SPWeb web, string strDate, SPDateFormat dtf, bool bIgnoreTZ)
+        /// <summary>A date in the server's time, made UTC when bToUTC is true.</summary>
+        public static DateTime ParseDate(SPWeb web, string strDate, SPDateFormat dtf, bool bToUTC)
         {
             DateTime dt = DateTime.Parse(strDate, CultureInfo.CurrentCulture);
-            return dtf == SPDateFormat.DateOnly ? dt.Date : dt;
+            if (dtf == SPDateFormat.DateOnly) dt = dt.Date;
+            return bToUTC ? dt.ToUniversalTime() : dt;
         }
 
-        /// <summary>The local time of an ISO 8601 date and time.</summary>
+        /// <summary>The date and time that an ISO 8601 string writes, with no time-zone change.</summary>
         public static DateTime CreateDateTimeFromISO8601DateTimeString(string strDateTime)
         {
-            return XmlConvert.ToDateTime(strDateTime, XmlDateTimeSerializationMode.Local);
+            return XmlConvert.ToDateTime(strDateTime, XmlDateTimeSerializationMode.Utc);
         }
     }
 }

@@ -92,7 +92,42 @@ namespace SPThumbnailExtender.Tests
 
             File.SetLastWriteTime(file, DateTime.Now.AddMinutes(5));
             Assert.True(Helper.IsDocumentNeedUpdate(uri));
-            Assert.True(Helper.IsDocumentNeedUpdate(new Uri("http://localhost:1/Docs/update.txt")));
+
+            // Changed after it was stored, then stored again: up to date.
+            System.Threading.Thread.Sleep(2000);
+            File.SetLastWriteTime(file, DateTime.Now.AddSeconds(-1));
+            Assert.True(Helper.IsDocumentNeedUpdate(uri));
+            using (var page = new Bitmap(40, 30))
+            {
+                page.SetResolution(96, 96);
+                Helper.InsertThumbnail(uri, 0, page);
+            }
+            Assert.False(Helper.IsDocumentNeedUpdate(uri));
+
+            // A record whose site is gone is kept for 30 days.
+            Uri gone = new Uri("http://localhost:1/Docs/update.txt");
+            Assert.True(Helper.IsDocumentNeedUpdate(gone));
+            Helper.GetDocumentID(gone, true);
+            Assert.False(Helper.IsDocumentNeedUpdate(gone));
+        }
+
+        [Fact]
+        public void PdfThumbnailWithoutPageIsTheFirstPage()
+        {
+            File.Copy(Path.Combine(farm.Docs, "report.pdf"), Path.Combine(farm.Docs, "first.pdf"), true);
+            // The first page's bar crosses this point, the second page's does not (the page is drawn turned).
+            using (Bitmap page = new ThumbnailPDF(new Uri(farm.SiteUrl + "/Docs/first.pdf")).GenerateThumbnail())
+                Assert.Equal(Color.Blue.ToArgb(), page.GetPixel(480, 460).ToArgb());
+            Assert.Single(farm.ThumbnailIds(farm.SiteUrl + "/Docs/first.pdf"));
+        }
+
+        [Fact]
+        public void HtmlPageThatNeverCompletesIsStoredAfterItsWait()
+        {
+            Uri uri = new Uri(farm.SiteUrl + "/page.html");
+            new ThumbnailHtml(uri).GenerateThumbnails();
+            for (int i = 0; i < 60 && Helper.GetCacheThumbnailCount(uri) == 0; i++) System.Threading.Thread.Sleep(1000);
+            Assert.Equal(1, Helper.GetCacheThumbnailCount(uri));
         }
 
         [Fact]

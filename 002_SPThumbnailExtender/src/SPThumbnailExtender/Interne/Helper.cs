@@ -45,14 +45,17 @@ namespace SPThumbnailExtender.Interne
         }
 
         /// <summary>
-        /// The connection is created lazily and reopened whenever it is not open. The
+        /// The connection is created lazily and reopened whenever it is not open, under _oSync. The
         /// connection-string farm property must be set, or GetParameter returns null and ToString
         /// throws.
         /// </summary>
         internal static SqlConnection GetSQLConnection()
         {
-            if (cndata == null) cndata = new SqlConnection(GetParameter("SPThumbnailExtender.ConnectionString").ToString());
-            if (cndata.State != ConnectionState.Open) cndata.Open();
+            lock (_oSync)
+            {
+                if (cndata == null) cndata = new SqlConnection(GetParameter("SPThumbnailExtender.ConnectionString").ToString());
+                if (cndata.State != ConnectionState.Open) cndata.Open();
+            }
             return cndata;
         }
 
@@ -87,9 +90,9 @@ namespace SPThumbnailExtender.Interne
                             string FileName = Path.GetFileNameWithoutExtension(FileUrl.AbsolutePath);
                             cmd.Parameters.AddWithValue("@FileName", FileName);
                             cmd.Parameters.AddWithValue("@FileUrl", FileUrl.AbsoluteUri);
-                            // InsertTime is local server time. IsDocumentNeedUpdate compares it
-                            // with the file's modification time and with DateTime.Now.
-                            cmd.Parameters.AddWithValue("@InsertTime", DateTime.Now);
+                            // InsertTime is UTC, as SharePoint gives the file's modification time.
+                            // IsDocumentNeedUpdate compares it with that time and with DateTime.UtcNow.
+                            cmd.Parameters.AddWithValue("@InsertTime", DateTime.UtcNow);
                             cmd.ExecuteNonQuery();
                             // This call re-enters _oSync on the same thread, which Monitor allows.
                             // Insert is false here, so the row is never inserted twice.
@@ -170,7 +173,7 @@ namespace SPThumbnailExtender.Interne
 
         /// <summary>
         /// Does nothing for an unrecorded document. Only the thumbnail rows are deleted; the
-        /// document row and its InsertTime stay.
+        /// document row stays, and InsertThumbnail renews its InsertTime.
         /// </summary>
         internal static void DeleteThumbnailsForDocument(Uri FileUrl)
         {
@@ -254,6 +257,13 @@ namespace SPThumbnailExtender.Interne
                 lock (_oSync)
                 {
                     //get a command object from the connection  
+                    // The document's InsertTime becomes the time its thumbnails were last stored.
+                    using (SqlCommand cmdTime = new SqlCommand("update documents set InsertTime=@InsertTime where ID=@DocumentID", cn))
+                    {
+                        cmdTime.Parameters.AddWithValue("@InsertTime", DateTime.UtcNow);
+                        cmdTime.Parameters.AddWithValue("@DocumentID", DocumentID);
+                        cmdTime.ExecuteNonQuery();
+                    }
                     using (SqlCommand cmd = new SqlCommand("insert into thumbnail (DocumentID, PageNumber,PageThumbnail, ThumbnailSize) values (@DocumentID,@PageNumber, @PageThumbnail, @ThumbnailSize)", cn))
                     {
                         cmd.Parameters.AddWithValue("@DocumentID", DocumentID);
@@ -628,7 +638,7 @@ namespace SPThumbnailExtender.Interne
             //Recherche si date par défaut est enregistré
             DateTime? date = GetDocumentDate(FileUri);
             // A missing row or missing date forces regeneration. If the site no longer opens, a
-            // record older than 30 days also counts as stale.
+            // record counts as stale once older than 30 days, and is kept until then.
             if (date == null)
             {
                 return true;//on force la mise à jour
@@ -636,12 +646,11 @@ namespace SPThumbnailExtender.Interne
 
             //Le site t'il existe encore ?
             if (!IsSiteExists(FileUri))
-                if (((DateTime)date).AddDays(30) < DateTime.Now) return true;
+                return ((DateTime)date).AddDays(30) < DateTime.UtcNow;
 
             //Le document à t'il été modifier depuis la dernière génération
             DateTime dt = GetDateTimeFile(FileUri);
-            // The record is stale when the file changed after the row was created, since
-            // InsertTime is written only on insert.
+            // The record is stale when the file changed after its thumbnails were last stored.
             if (((DateTime)date) < dt) return true;
 
             return false;

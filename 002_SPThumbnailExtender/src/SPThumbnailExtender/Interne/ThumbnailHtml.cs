@@ -54,14 +54,24 @@ namespace SPThumbnailExtender.Interne
         {
             Bitmap b = null;
             BmpWebBrowser bwb = bwr as BmpWebBrowser;
-            if (bwb != null)
-                b = ProcessHtml(bwb);
-            bwb.ResultDelegate(b);
+            // An exception left on this thread would end the whole process.
+            try
+            {
+                if (bwb != null)
+                    b = ProcessHtml(bwb);
+                bwb.ResultDelegate(b);
+            }
+            catch (Exception ex)
+            {
+                LogManager.LogInfo(ex);
+            }
         }
 
         private Bitmap ProcessHtml(BmpWebBrowser bwb)
         {
             Bitmap rslt = new Bitmap(Width, Height);
+            // A new bitmap has GDI+'s 96 dpi, which Helper.FixedSize divides by; libgdiplus leaves 0.
+            rslt.SetResolution(96f, 96f);
             lock (_lock)
             {
                 using (WebBrowser browser = new WebBrowser
@@ -80,6 +90,9 @@ namespace SPThumbnailExtender.Interne
                     {
                         Application.DoEvents();
                         Thread.Sleep(5000);
+                        // A page that never completes is drawn as it stands after 10 seconds.
+                        if (sw.ElapsedMilliseconds > 10000)
+                            break;
                     }
                     Rectangle r = new Rectangle(0, 0, Width, Height);
                     browser.DrawToBitmap(rslt, r);

@@ -14,12 +14,14 @@ namespace SPThumbnailExtender.Interne
 
         public override Bitmap GenerateThumbnail()
         {
-            return GenerateThumbnail(1);
+            // Pages count from 0, as GenerateThumbnails stores them: 0 is the first page.
+            return GenerateThumbnail(0);
         }
 
         public override Bitmap GenerateThumbnail(int Page)
         {
-            string destFile = Helper.GetSourceFilename(FileUri.AbsoluteUri, Width, Height, 0, ".png");
+            // A page number above 0 names the file itself; 0 would give the "%d" pattern that Ghostscript expands.
+            string destFile = Helper.GetSourceFilename(FileUri.AbsoluteUri, Width, Height, Page + 1, ".png");
             FileInfo fiDest = new FileInfo(destFile);
             if (!fiDest.Directory.Exists) fiDest.Directory.Create();
             string srcFile = Helper.GetSourceFilename(FileUri.AbsoluteUri, Width, Height, 0, ".pdf");
@@ -46,6 +48,8 @@ namespace SPThumbnailExtender.Interne
             using (Bitmap fileBmp = new Bitmap(destFile))
             {
                 bmp = new Bitmap(fileBmp);
+                // A new bitmap has GDI+'s 96 dpi, which Helper.FixedSize divides by; libgdiplus leaves 0.
+                bmp.SetResolution(96f, 96f);
             }
 
             Helper.DeleteThumbnail(FileUri, Page);
