@@ -10,6 +10,9 @@ namespace Microsoft.SharePoint
 {
     public enum SPUrlZone { Default, Intranet, Internet, Custom, Extranet }
 
+    [Flags]
+    public enum SPBasePermissions : ulong { EmptyMask = 0, ViewListItems = 1 }
+
     public class SPSite : IDisposable
     {
         /// <summary>Throws FileNotFoundException for a URL of no site.</summary>
@@ -79,6 +82,8 @@ namespace Microsoft.SharePoint
 
         internal SPFile(string path) { this.path = path; }
 
+        internal string FilePath { get { return path; } }
+
         public bool Exists { get { return File.Exists(path); } }
         /// <summary>UTC, as SharePoint gives it.</summary>
         public DateTime TimeLastModified { get { return File.GetLastWriteTimeUtc(path); } }
@@ -129,6 +134,16 @@ namespace Microsoft.SharePoint
         internal SPListItem(SPFile file) { File = file; }
 
         public SPFile File { get; private set; }
+
+        /// <summary>
+        /// For the request's user, who here is always the anonymous visitor: the visitor may view an
+        /// item whose file the farm folder lets others read (mode o+r). Elevated code reads any file.
+        /// </summary>
+        public bool DoesUserHavePermissions(SPBasePermissions permissionMask)
+        {
+            var mode = new Mono.Unix.UnixFileInfo(File.FilePath).FileAccessPermissions;
+            return (permissionMask & ~SPBasePermissions.ViewListItems) == 0 && (mode & Mono.Unix.FileAccessPermissions.OtherRead) != 0;
+        }
     }
 
     /// <summary>The site and web of the current request.</summary>

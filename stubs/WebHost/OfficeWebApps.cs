@@ -1,6 +1,6 @@
 // Stand-in for Office Web Apps' mobile viewers (a renderer, not rebuilt): /_layouts/MobileDocHandler.ashx
 // and /_layouts/MobilePresentation.ashx answer the XML that the project reads, and give every page as
-// a white image of the asked size.
+// a white image of the asked size; a document that the site doesn't hold gets 404.
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Web;
@@ -13,6 +13,13 @@ namespace OfficeWebAppsStandIn
         public bool IsReusable { get { return true; } }
 
         public abstract void ProcessRequest(HttpContext context);
+
+        protected static bool Found(HttpContext context, string document)
+        {
+            if (document != null && Microsoft.SharePoint.SPContext.Current.Web.GetFile(document).Exists) return true;
+            context.Response.StatusCode = 404;
+            return false;
+        }
 
         protected static void WriteXml(HttpContext context, XElement xml)
         {
@@ -39,6 +46,7 @@ namespace OfficeWebAppsStandIn
     {
         public override void ProcessRequest(HttpContext context)
         {
+            if (!Found(context, context.Request.QueryString["doc"])) return;
             string self = "MobileDocHandler.ashx?doc=" + HttpUtility.UrlEncode(context.Request.QueryString["doc"]);
             string n = context.Request.QueryString["n"];
             if (n == null)
@@ -60,6 +68,7 @@ namespace OfficeWebAppsStandIn
 
         public override void ProcessRequest(HttpContext context)
         {
+            if (!Found(context, context.Request.QueryString["presentationId"])) return;
             string self = "MobilePresentation.ashx?presentationId=" + HttpUtility.UrlEncode(context.Request.QueryString["presentationId"]);
             if (context.Request.QueryString["imageId"] == null)
                 WriteXml(context, new XElement(Mobile + "mobilePres",

@@ -25,6 +25,10 @@ namespace SPThumbnailExtender.Tests
             Assert.Equal(new System.Drawing.Size(300, 200), docx.ImageSize);
             Assert.Equal(new System.Drawing.Size(300, 200), farm.Get(Layouts + "MobileGenericHandler.ashx?doc=/Docs/slides.pptx&w=300&h=200").ImageSize);
 
+            // A name with '&' reaches the viewer whole.
+            File.Copy(Path.Combine(farm.Docs, "withthumb.docx"), Path.Combine(farm.Docs, "Q&A.docx"), true);
+            Assert.Equal(new System.Drawing.Size(300, 200), farm.Get(Layouts + "MobileGenericHandler.ashx?doc=/Docs/Q%26A.docx&w=300&h=200").ImageSize);
+
             // The XPS handler fails here (no WPF): the embedded no-thumbnail image is served.
             Response xps = farm.Get(Layouts + "MobileGenericHandler.ashx?doc=/Docs/doc.xps&w=300&h=200");
             Assert.Equal(200, xps.Status);
@@ -37,7 +41,15 @@ namespace SPThumbnailExtender.Tests
             Response page = farm.Get(Layouts + "MobileHTMLHandler.ashx?html=" + farm.SiteUrl + "/page.html&width=300&height=200");
             Assert.Equal("image/png", page.ContentType);
             Assert.Equal(new System.Drawing.Size(300, 200), page.ImageSize);
-            Assert.True(File.Exists(Path.Combine(farm.Root, "site", "_layouts", "SPThumbnailExtender", "CachedHTML", "localhost_page.html-300x200.png")));
+            string cached = Path.Combine(farm.Root, "site", "_layouts", "SPThumbnailExtender", "CachedHTML");
+            Assert.True(File.Exists(Path.Combine(cached, "localhost_page.html-300x200.png")));
+
+            // The same page with a query string is a page of its own.
+            farm.Get(Layouts + "MobileHTMLHandler.ashx?html=" + farm.SiteUrl + "/page.html?v=2&width=300&height=200");
+            Assert.Equal(2, Directory.GetFiles(cached).Length);
+
+            // A page of no site of the farm is not drawn.
+            Assert.Equal(new System.Drawing.Size(320, 240), farm.Get(Layouts + "MobileHTMLHandler.ashx?html=http://localhost:1/page.html&width=300&height=200").ImageSize);
 
             Assert.Equal(new System.Drawing.Size(320, 240), farm.Get(Layouts + "MobileHTMLHandler.ashx?html=&width=300&height=200").ImageSize);
         }
@@ -71,6 +83,12 @@ namespace SPThumbnailExtender.Tests
             using (var md5 = MD5.Create()) listId = string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes("Docs")).Select(b => b.ToString("x2")));
             int itemId = Directory.GetFiles(farm.Docs).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToList().IndexOf("report.pdf") + 1;
             Assert.Equal(byUrl, farm.Get(Layouts + "ThumbSilverlight.aspx?source=" + listId + "&id=" + itemId).Text);
+
+            // A document that the visitor may not read (not readable by others here) gets no gallery.
+            string hidden = Path.Combine(farm.Docs, "hidden.pdf");
+            File.Copy(Path.Combine(farm.Docs, "report.pdf"), hidden, true);
+            System.Diagnostics.Process.Start("chmod", "600 \"" + hidden + "\"").WaitForExit();
+            Assert.DoesNotContain("<img", farm.Get(Layouts + "ThumbSilverlight.aspx?doc=" + farm.SiteUrl + "/Docs/hidden.pdf").Text);
         }
 
         [Fact]

@@ -52,6 +52,7 @@ namespace SPThumbnailExtender
                     {
                         SPWeb wAll = siAll.OpenWeb();
                         strWebUrl = wAll.Url;
+                        wAll.Dispose();
                         strDoc = strDoc.Replace(siAll.Url, "");
                     }
                 }
@@ -89,9 +90,10 @@ namespace SPThumbnailExtender
             //Replace w/ error message
             if (thumb == null)
             {
-                Bitmap bmp = new Bitmap(this.GetType().Assembly.GetManifestResourceStream("SPThumbnailExtender.no_thumbnail.jpg"));
                 var ms = new MemoryStream();
-                bmp.Save(ms, ImageFormat.Jpeg);
+                using (Stream res = this.GetType().Assembly.GetManifestResourceStream("SPThumbnailExtender.no_thumbnail.jpg"))
+                using (Bitmap bmp = new Bitmap(res))
+                    bmp.Save(ms, ImageFormat.Jpeg);
                 ms.Flush();
                 ms.Position = 0;
                 thumb = ms;
@@ -139,7 +141,7 @@ namespace SPThumbnailExtender
 
             string dimensions = string.Format("&width={0}&height={1}", imageWidth, imageHeight);
 
-            Uri uri = new Uri(strWebUrl + "/_layouts/SPThumbnailExtender/MobileHTMLHandler.ashx?html=" + strDoc + dimensions, rules);
+            Uri uri = new Uri(strWebUrl + "/_layouts/SPThumbnailExtender/MobileHTMLHandler.ashx?html=" + HttpUtility.UrlEncode(strDoc) + dimensions, rules);
             thumbnail = GetBitmapFromUri(uri);
 
             return thumbnail;
@@ -159,7 +161,7 @@ namespace SPThumbnailExtender
 
             string query = string.Format("&n=0&width={0}&height={1}", imageWidth, imageHeight);
 
-            Uri uri = new Uri(strWebUrl + "/_layouts/SPThumbnailExtender/MobileXPSHandler.ashx?xps=" + strDoc + query, rules);
+            Uri uri = new Uri(strWebUrl + "/_layouts/SPThumbnailExtender/MobileXPSHandler.ashx?xps=" + HttpUtility.UrlEncode(strDoc) + query, rules);
             thumbnail = GetBitmapFromUri(uri);
 
             return thumbnail;
@@ -170,7 +172,7 @@ namespace SPThumbnailExtender
             UriKind rules = strWebUrl == string.Empty ? UriKind.Relative : UriKind.Absolute;
 
             //Create URL to get the XML mobile file
-            var uri = new Uri(strWebUrl + "/_layouts/MobilePresentation.ashx?presentationId=" + strDoc, rules);
+            var uri = new Uri(strWebUrl + "/_layouts/MobilePresentation.ashx?presentationId=" + HttpUtility.UrlEncode(strDoc), rules);
 
             Stream thumbnail = null;
 
@@ -218,10 +220,10 @@ namespace SPThumbnailExtender
 
             string ext = Path.GetExtension(strDoc).ToLower();
             //Create URL to get the XML mobile file
-            var uri = new Uri(strWebUrl + "/_layouts/MobileDocHandler.ashx?doc=" + strDoc, rules);
+            var uri = new Uri(strWebUrl + "/_layouts/MobileDocHandler.ashx?doc=" + HttpUtility.UrlEncode(strDoc), rules);
 
             if (ext == ".doc")
-                uri = new Uri(strWebUrl + "/_layouts/MobileDocHandler.ashx?doc=" + strDoc + "&type=thumbnail", rules);
+                uri = new Uri(strWebUrl + "/_layouts/MobileDocHandler.ashx?doc=" + HttpUtility.UrlEncode(strDoc) + "&type=thumbnail", rules);
 
             Stream thumbnail = null;
 

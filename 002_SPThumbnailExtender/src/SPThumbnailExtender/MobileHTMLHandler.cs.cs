@@ -19,8 +19,16 @@ namespace SPThumbnailExtender
         private void DoWork(object context)
         {
             HttpContext hcontext = context as HttpContext;
-            if (hcontext != null)
-                ProcessHtml(hcontext);
+            // An exception left on this thread would end the whole worker process.
+            try
+            {
+                if (hcontext != null)
+                    ProcessHtml(hcontext);
+            }
+            catch (Exception)
+            {
+                hcontext.Response.StatusCode = 500;
+            }
         }
 
 
@@ -34,7 +42,8 @@ namespace SPThumbnailExtender
             string w = context.Request.QueryString["width"];
             string h = context.Request.QueryString["height"];
 
-            if (String.IsNullOrEmpty(url))
+            // Only pages of this farm's sites are drawn; any other address gets the no-thumbnail image.
+            if (String.IsNullOrEmpty(url) || !Interne.Helper.IsSiteExists(new Uri(url)))
             {
                 using (Bitmap bmp = new Bitmap(this.GetType().Assembly.GetManifestResourceStream("SPThumbnailExtender.no_thumbnail.jpg")))
                 {
@@ -161,7 +170,8 @@ namespace SPThumbnailExtender
         public string GetSourceFilename(string url, HttpContext context, int width, int height)
         {
             var fileUri = new Uri(url);
-            string fullPath = fileUri.Host.Replace(".", "_") + fileUri.LocalPath.Replace("/", "_");
+            // The query is kept, escaped, so that pages differing only by it get files of their own.
+            string fullPath = fileUri.Host.Replace(".", "_") + fileUri.LocalPath.Replace("/", "_") + Uri.EscapeDataString(fileUri.Query);
 
             fullPath += String.Format("-{0}x{1}", width, height) + ".png";
 

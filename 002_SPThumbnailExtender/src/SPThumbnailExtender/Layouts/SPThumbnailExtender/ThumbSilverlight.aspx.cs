@@ -53,6 +53,8 @@ namespace SPThumbnailExtender.Layouts.SPThumbnailExtender
                                 Guid ListGUID = new Guid(ListSource);
                                 SPList listSource = web.Lists[ListGUID];
                                 SPListItem item = listSource.Items.GetItemById(iID);
+                                // The item is read with elevated rights, so the request's own user must be allowed to see it.
+                                if (!SPContext.Current.Web.Lists[ListGUID].Items.GetItemById(iID).DoesUserHavePermissions(SPBasePermissions.ViewListItems)) return;
                                 
                                 ThumbnailBase tb = ThumbnailFactory.GenerateThumbnail(new Uri(web.Site.Url + item.File.ServerRelativeUrl, UriKind.Absolute));
                                 int nbTh = tb.GetCount();
@@ -78,6 +80,7 @@ namespace SPThumbnailExtender.Layouts.SPThumbnailExtender
                             using (SPWeb web = site.OpenWeb())
                             {
                                 SPListItem item = web.GetListItem(docUrl);
+                                if (!SPContext.Current.Web.GetListItem(docUrl).DoesUserHavePermissions(SPBasePermissions.ViewListItems)) return;
                                 ThumbnailBase tb = ThumbnailFactory.GenerateThumbnail(new Uri(site.Url + item.File.ServerRelativeUrl, UriKind.Absolute));
                                 int nbTh = tb.GetCount();
                                 for (int iLoop = 0; iLoop < nbTh; iLoop++)
