@@ -142,14 +142,14 @@ namespace SLThumbsExtPT
             // extension is requested as XPS.
             if (System.IO.Path.GetExtension(strDocUrl) == ".docx")
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ctx.Url + "/_layouts/MobileDocHandler.ashx?doc=" + strDocUrl);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ctx.Url + "/_layouts/MobileDocHandler.ashx?doc=" + Uri.EscapeDataString(strDocUrl));
                 request.BeginGetResponse(new AsyncCallback(ReadCallback), request);
             }
             else
             {
                 // With count=true the handler is expected to return only the page count as plain
                 // text.
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ctx.Url + "/_layouts/SPThumbnailExtender/MobileXPSHandler.ashx?xps=" + strDocUrl + "&count=true");
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ctx.Url + "/_layouts/SPThumbnailExtender/MobileXPSHandler.ashx?xps=" + Uri.EscapeDataString(strDocUrl) + "&count=true");
                 request.BeginGetResponse(new AsyncCallback(ReadCallbackXps), request);
             }
         }
@@ -168,7 +168,7 @@ namespace SLThumbsExtPT
                 {
                     // XPS page indexes start at 0, unlike the Word path, which starts from the
                     // parsed first page number.
-                    string url = ctx.Url + "/_layouts/SPThumbnailExtender/MobileXPSHandler.ashx?xps=" + strDocUrl + "&n=" + n + "&width=1260&height=1782";
+                    string url = ctx.Url + "/_layouts/SPThumbnailExtender/MobileXPSHandler.ashx?xps=" + Uri.EscapeDataString(strDocUrl) + "&n=" + n + "&width=1260&height=1782";
 
                     Uri uri1 = new Uri(url);
                     // Each page gets its own delegate, and uri1 is declared inside the loop so

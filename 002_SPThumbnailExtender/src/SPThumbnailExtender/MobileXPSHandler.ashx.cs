@@ -19,8 +19,16 @@ namespace SPThumbnailExtender
         private void DoWork(object context)
         {
             HttpContext hcontext = context as HttpContext;
-            if (hcontext != null)
-                ProcessXps(hcontext);
+            // An exception left on this thread would end the whole worker process.
+            try
+            {
+                if (hcontext != null)
+                    ProcessXps(hcontext);
+            }
+            catch (Exception)
+            {
+                hcontext.Response.StatusCode = 500;
+            }
         }
 
 
@@ -74,65 +82,73 @@ namespace SPThumbnailExtender
 
             using (Package package = Package.Open(ms))
             {
-                Uri packageUri = new Uri("memorystream://" + fileName + ".xps");
+                // Each request registers its own package, whatever the document's file name.
+                Uri packageUri = new Uri("memorystream://" + Guid.NewGuid().ToString("N") + "/" + fileName + ".xps");
                 if (PackageStore.GetPackage(packageUri) == null)
                     PackageStore.AddPackage(packageUri, package);
-
-                XpsDocument xpsd = new XpsDocument(package,
-                                                    CompressionOption.Maximum,
-                                                    packageUri.AbsoluteUri);
-
-                FixedDocumentSequence fds = xpsd.GetFixedDocumentSequence();
-
-                if (count == "true")
+                try
                 {
-                    context.Response.Write(fds.DocumentPaginator.PageCount.ToString());
-                    context.Response.Flush();
-                    context.Response.Close();
+                    XpsDocument xpsd = new XpsDocument(package,
+                                                        CompressionOption.Maximum,
+                                                        packageUri.AbsoluteUri);
+
+                    FixedDocumentSequence fds = xpsd.GetFixedDocumentSequence();
+
+                    if (count == "true")
+                    {
+                        context.Response.Write(fds.DocumentPaginator.PageCount.ToString());
+                        context.Response.Flush();
+                        context.Response.Close();
+                        PackageStore.RemovePackage(packageUri);
+                        xpsd.Close();
+                        return;
+                    }
+
+                    string ext = string.Empty;
+                    var bitmapEncoder = default(BitmapEncoder);
+
+                    switch (format)
+                    {
+                        case "jpg":
+                            ext = ".jpg";
+                            bitmapEncoder = new JpegBitmapEncoder();
+                            break;
+                        case "png":
+                            ext = ".png";
+                            bitmapEncoder = new PngBitmapEncoder();
+                            break;
+                        default:
+                            ext = ".jpg";
+                            bitmapEncoder = new JpegBitmapEncoder();
+                            break;
+                    }
+
+                    DocumentPage dp = fds.DocumentPaginator.GetPage(index);
+
+                    Size size = new Size(iwidth, iheight);
+
+                    RenderTargetBitmap rtb = new RenderTargetBitmap((int)size.Width, (int)size.Height,
+                                                                    96d * size.Width / dp.Size.Width,
+                                                                    96d * size.Height / dp.Size.Height,
+                                                                    PixelFormats.Pbgra32);
+
+                    rtb.Render(dp.Visual);
+                    bitmapEncoder.Frames.Add(BitmapFrame.Create(rtb));
+
+                    string filePath = string.Format("{0}{1}", fileName, ext);
+                    output = new MemoryStream();
+
+                    bitmapEncoder.Save(output);
+
                     PackageStore.RemovePackage(packageUri);
+                    //Cleanup
                     xpsd.Close();
-                    return;
                 }
-
-                string ext = string.Empty;
-                var bitmapEncoder = default(BitmapEncoder);
-
-                switch (format)
+                finally
                 {
-                    case "jpg":
-                        ext = ".jpg";
-                        bitmapEncoder = new JpegBitmapEncoder();
-                        break;
-                    case "png":
-                        ext = ".png";
-                        bitmapEncoder = new PngBitmapEncoder();
-                        break;
-                    default:
-                        ext = ".jpg";
-                        bitmapEncoder = new JpegBitmapEncoder();
-                        break;
+                    // Also when rendering fails, so the store keeps no disposed package.
+                    PackageStore.RemovePackage(packageUri);
                 }
-
-                DocumentPage dp = fds.DocumentPaginator.GetPage(index);
-
-                Size size = new Size(iwidth, iheight);
-
-                RenderTargetBitmap rtb = new RenderTargetBitmap((int)size.Width, (int)size.Height,
-                                                                96d * size.Width / dp.Size.Width,
-                                                                96d * size.Height / dp.Size.Height,
-                                                                PixelFormats.Pbgra32);
-
-                rtb.Render(dp.Visual);
-                bitmapEncoder.Frames.Add(BitmapFrame.Create(rtb));
-
-                string filePath = string.Format("{0}{1}", fileName, ext);
-                output = new MemoryStream();
-
-                bitmapEncoder.Save(output);
-
-                PackageStore.RemovePackage(packageUri);
-                //Cleanup
-                xpsd.Close();
             }
 
 

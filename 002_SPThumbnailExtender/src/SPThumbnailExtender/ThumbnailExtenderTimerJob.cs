@@ -104,8 +104,15 @@ namespace SPThumbnailExtender
                                 FieldName = "Path";
                             foreach (DataRow dr in dt.Rows)
                             {
-                                ProcessRow(dr, FieldName);
-                                start++;
+                                // start moves past a row that fails too, so the retry begins after it.
+                                try
+                                {
+                                    ProcessRow(dr, FieldName);
+                                }
+                                finally
+                                {
+                                    start++;
+                                }
                             }
                             int percent = (start * 100) / nb;
                             this.UpdateProgress(percent);
