@@ -10,8 +10,7 @@ namespace Microsoft.SharePoint
 {
     public enum SPUrlZone { Default, Intranet, Internet, Custom, Extranet }
 
-    [Flags]
-    public enum SPBasePermissions : ulong { EmptyMask = 0, ViewListItems = 1 }
+    public enum SPBasePermissions : ulong { ViewListItems = 1 }
 
     public class SPSite : IDisposable
     {
@@ -141,8 +140,7 @@ namespace Microsoft.SharePoint
         /// </summary>
         public bool DoesUserHavePermissions(SPBasePermissions permissionMask)
         {
-            var mode = new Mono.Unix.UnixFileInfo(File.FilePath).FileAccessPermissions;
-            return (permissionMask & ~SPBasePermissions.ViewListItems) == 0 && (mode & Mono.Unix.FileAccessPermissions.OtherRead) != 0;
+            return (new Mono.Unix.UnixFileInfo(File.FilePath).FileAccessPermissions & Mono.Unix.FileAccessPermissions.OtherRead) != 0;
         }
     }
 
